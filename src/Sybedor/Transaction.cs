@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using WelroNor;
-using static WelroNor.SybedorPayAPI;
+using static WelroNor.SybedorPay;
 
 namespace Sybedor
 {

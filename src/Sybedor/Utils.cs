@@ -10,6 +10,16 @@ namespace Sybedor
     public static class Utils
     {
         /// <summary>
+        /// Makes the code pages that Transaction, TLV and SybedorPay read and write (1251, 1252,
+        /// 28592, 28594) available to Encoding.GetEncoding once the library is loaded.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterCodePages()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        /// <summary>
         /// Copies length elements starting at index; Array.Copy throws if the range runs past the
         /// end of data.
         /// </summary>

@@ -1,3 +1,4 @@
+using Sybedor;
 using Sybedor.Communication;
 
 namespace WelroNor
@@ -13,5 +14,12 @@ namespace WelroNor
         public string TerminalID;
 
         public TerminalMenu Menu;
+    }
+
+    public class PinPadStatus
+    {
+        public Reversal Rvrsl;
+        public bool EndOfDayRequired;
+        public bool TMSUpdateRequired;
     }
 }

@@ -481,7 +481,7 @@ namespace WelroNor
                             if (pl > 2048)
                                 continue;
 
-                            int packLen = (1 + HDR_SIZE_PPAD + pl + 1);
+                            int packLen = (1 + HDR_SIZE_PPAD + pl);
 
                             byte[] packData = new byte[pl];
                             Array.Copy(rxBuf, HDR_SIZE_PPAD, packData, 0, pl);

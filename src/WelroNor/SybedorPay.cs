@@ -42,6 +42,23 @@ namespace WelroNor
 		public const int SOCKET_TYPE_TCP_SSL = 3;
 		public const int SOCKET_TYPE_UDP_SSL = 4;
 
+		/// <summary>
+		/// Completion codes of tag DF12; a reversal marks a hanging transaction.
+		/// </summary>
+		public enum EXTERNAL_COMPLETION_CODES
+		{
+			EXTERNAL_COMPLETION_REVERSAL = 1,
+		}
+
+		/// <summary>
+		/// Signature results of tag DF23.
+		/// </summary>
+		public enum SignatureResult
+		{
+			OK_CLIENT_SIGN = 1,
+			OK_MERCHANT_COPY_SIGN = 2,
+		}
+
 		private const int TAG_9A_TRANSACTION_DATE = 0x9A;
 		private const int TAG_9F21_TRANSACTION_TIME = 0x9F21;
 		private const int TAG_81_AMOUNT_AUTHORIZED_BINARY = 0x81;
@@ -642,7 +659,7 @@ namespace WelroNor
             // NullReferenceException before this check.
             if (amount.Contains("-") || string.IsNullOrEmpty(amount.Trim())) 
             {
-                if (Language.GetCurrentLanguage() == Language_Codes.ENGLISH) 
+                if (Language.GetCurrentLanguage() == Language.LANG_ENGLISH) 
                 {
                     throw new ArgumentException("Invalid amount");
                 }
@@ -679,7 +696,7 @@ namespace WelroNor
         {
             if (amount.Contains("-"))
             {
-                if (Language.GetCurrentLanguage() == Language_Codes.ENGLISH)
+                if (Language.GetCurrentLanguage() == Language.LANG_ENGLISH)
                 {
                     throw new ArgumentException("Invalid amount");
                 }
@@ -708,7 +725,7 @@ namespace WelroNor
         {
             if (amount.Contains("-"))
             {
-                if (Language.GetCurrentLanguage() == Language_Codes.ENGLISH)
+                if (Language.GetCurrentLanguage() == Language.LANG_ENGLISH)
                 {
                     throw new ArgumentException("Invalid amount");
                 }
@@ -1016,8 +1033,8 @@ namespace WelroNor
 
 		private TLV buildReferenceTransactionNumber(String referenceNumber)
 		{
-			// The reference is encoded in code page 1251. On .NET 8 this needs
-			// CodePagesEncodingProvider registered, or GetEncoding throws.
+			// The reference is encoded in code page 1251, which Utils registers with
+			// CodePagesEncodingProvider when the library loads.
 			return new TLV(0xDF03, Encoding.GetEncoding(1251).GetBytes(referenceNumber));
 		}
 
