@@ -62,12 +62,14 @@ public sealed class PadLink : IDisposable
         return link;
     }
 
-    /// <summary>Runs start and waits for the transaction it starts to complete.</summary>
-    public async Task<Transaction> CompleteAsync(Func<Task> start)
+    public Task<Transaction> CompleteAsync(Func<Task> start) => CompleteAsync(Pay, start);
+
+    /// <summary>Runs start and waits for the transaction it starts on pay to complete.</summary>
+    public static async Task<Transaction> CompleteAsync(SybedorPay pay, Func<Task> start)
     {
         var completed = new TaskCompletionSource<TLV[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         SybedorPay.OnTransactionCompleteEventHandler handler = tags => completed.TrySetResult(tags);
-        Pay.OnTransactionComplete += handler;
+        pay.OnTransactionComplete += handler;
         try
         {
             await start();
@@ -75,8 +77,8 @@ public sealed class PadLink : IDisposable
         }
         finally
         {
-            Pay.OnTransactionComplete -= handler;
-            await Pay.EndTransactionAsync();
+            pay.OnTransactionComplete -= handler;
+            await pay.EndTransactionAsync();
         }
     }
 

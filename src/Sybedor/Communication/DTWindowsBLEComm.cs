@@ -1,7 +1,6 @@
 using Plugin.BLE.Abstractions.Contracts;
 using System.Text;
 using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.System;
 using Windows.Foundation;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -40,14 +39,14 @@ public class DTWindowsBLEComm : DTBaseComm
         ulong address = 0;
         string name = null;
 
-        // PortName is either "BLN:<name>", "BLA:<decimal address>", or a bare name. A prefixed
+        // PortName is either "BLN:<name>", "BLA:<hex address>", or a bare name. A prefixed
         // value with any other prefix leaves both name and address unset, so nothing matches until
         // the timeout.
         string[] s = PortName.Split(':');
         if (s.Length > 1)
         {
             if (s[0].StartsWith("BLN")) name = s[1];
-            if (s[0].StartsWith("BLA")) address = ulong.Parse(s[1]);
+            if (s[0].StartsWith("BLA")) address = ulong.Parse(s[1], System.Globalization.NumberStyles.HexNumber);
         }
         else
         {
@@ -142,7 +141,7 @@ public class DTWindowsBLEComm : DTBaseComm
 
             foreach (Guid sAvailable in WindowsBLE.SERVICES_PINPAD)
             {
-                service = gatt.Services.Single(s => (sAvailable == s.Uuid));
+                service = gatt.Services.SingleOrDefault(s => (sAvailable == s.Uuid));
                 if (service != null) break;
             }
             if (service == null)

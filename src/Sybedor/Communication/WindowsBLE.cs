@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
-using Windows.Devices.Radios;
 
 namespace Sybedor.Communication
 {
@@ -192,6 +191,7 @@ namespace Sybedor.Communication
                 // Assumes the watcher always supplies the device address, since it was requested
                 // in CreateWatcher; a missing key throws.
                 device.AddressString = args.Properties["System.Devices.Aep.DeviceAddress"].ToString();
+                device.Address = Convert.ToUInt64(device.AddressString.Replace(":", ""), 16);
                 device.Name = args.Name;
                 device.DeviceType = type;
                 // Both the key and a non-null value are checked before casting; otherwise RSSI
