@@ -374,10 +374,12 @@ namespace Stubs
                 if (result == 0 && hostReference != null)
                     record.Add((0xDF07u, Encoding.ASCII.GetBytes(hostReference)));
 
-                current = record;
-                if (!ServiceTypes.Contains(type))
-                    lock (journal)
+                lock (input)
+                {
+                    current = record;
+                    if (!ServiceTypes.Contains(type))
                         journal.Add(record);
+                }
                 if (type == TMS_UPDATE && result == 0)
                     TmsUpdateRequired = false;
 
@@ -387,9 +389,11 @@ namespace Stubs
 
                 if (type == END_OF_DAY && result == 0)
                 {
-                    lock (journal)
+                    lock (input)
+                    {
                         journal.Clear();
-                    cursor = -1;
+                        cursor = -1;
+                    }
                     reversal = false;
                 }
             }

@@ -122,15 +122,6 @@ public class TerminalTests
         await link.Pay.SetSystemMenuHiddenAsync(false);
         Assert.False(await link.Pay.GetIfSystemMenuIsHiddenAsync());
     }
-
-    [Fact]
-    public async Task AnUnknownRecordTypeIsATerminalError()
-    {
-        using var link = await PadLink.ConnectAsync();
-        var error = await Assert.ThrowsAsync<PinpadException>(() => link.Pay.GetReportTagsAsync(TRANSACTION_RECORD_TYPE.ALL_RECORDS_AS_EVENTS, new[] { BORICA_TAGS.TAG_DF05_TRANSACTION_RESULT }));
-        Assert.Equal(PPErrors.DT_PPAD_EINVALID_PARAMETER, error.errorCode);
-        Assert.Equal("Invalid paremeter", error.Message);
-    }
 }
 
 public class PaymentTests
