@@ -83,7 +83,7 @@ namespace Stubs
                 return values.GetValueOrDefault(characteristic, new byte[0]);
         }
 
-        /// <summary>Writes arrive in order, after the call, as over the air.</summary>
+        /// <summary>Writes arrive in order, after the call.</summary>
         public void Write(Guid characteristic, byte[] value)
         {
             if (!Connected || value.Length > 20)
@@ -92,15 +92,20 @@ namespace Stubs
             if (characteristic == ToPeripheral && Powered)
                 OnRadio(() => Pad.Feed(value, 0, value.Length));
             else if (characteristic == PowerOn && text == Name && !Powered)
-                Task.Delay(200).ContinueWith(_ => OnRadio(() => { Powered = true; Notify(CheckPower, Read(CheckPower)); }));
+                OnRadio(() => Task.Delay(200).ContinueWith(_ => OnRadio(() => { Powered = true; Notify(CheckPower, Read(CheckPower)); })));
             else if (characteristic == Control)
                 OnRadio(() => Notify(Control, Encoding.ASCII.GetBytes(text.StartsWith("PIN=") && text.Substring(4) == Pin ? "OK" : "ERROR")));
         }
 
+        /// <summary>
+        /// Runs action after what the radio has queued. What the peripheral does carries nothing of
+        /// the writer's execution context, as over the air.
+        /// </summary>
         private void OnRadio(Action action)
         {
             lock (values)
-                radio = radio.ContinueWith(_ => action(), TaskScheduler.Default);
+                using (ExecutionContext.SuppressFlow())
+                    radio = radio.ContinueWith(_ => action(), TaskScheduler.Default);
         }
 
         private void Notify(Guid characteristic, byte[] value)
