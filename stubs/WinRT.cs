@@ -84,11 +84,13 @@ namespace Windows.Devices.Enumeration
 
         internal DeviceInformation(BlePeripheral peripheral)
         {
-            Id = "BluetoothLE#" + peripheral.Address;
+            Id = IdOf(peripheral);
             properties = new Dictionary<string, object> { { AddressKey, peripheral.Address }, { SignalKey, peripheral.Rssi } };
             if (!peripheral.NameLate)
                 properties[NameKey] = Name = peripheral.Name;
         }
+
+        internal static string IdOf(BlePeripheral peripheral) => "BluetoothLE#" + peripheral.Address;
 
         public string Id { get; }
         public string Name { get; private set; } = "";
@@ -132,7 +134,7 @@ namespace Windows.Devices.Enumeration
             BlePeripheral.RssiChanged += peripheral =>
             {
                 if (Status == DeviceWatcherStatus.Started || Status == DeviceWatcherStatus.EnumerationCompleted)
-                    Updated?.Invoke(this, new DeviceInformationUpdate(new DeviceInformation(peripheral).Id, DeviceInformation.SignalKey, peripheral.Rssi));
+                    Updated?.Invoke(this, new DeviceInformationUpdate(DeviceInformation.IdOf(peripheral), DeviceInformation.SignalKey, peripheral.Rssi));
             };
         }
 
@@ -151,7 +153,7 @@ namespace Windows.Devices.Enumeration
                 foreach (var peripheral in peripherals.Where(_ => Status == DeviceWatcherStatus.Started))
                     Added?.Invoke(this, new DeviceInformation(peripheral));
                 foreach (var peripheral in peripherals.Where(p => p.NameLate && Status == DeviceWatcherStatus.Started))
-                    Updated?.Invoke(this, new DeviceInformationUpdate(new DeviceInformation(peripheral).Id, DeviceInformation.NameKey, peripheral.Name));
+                    Updated?.Invoke(this, new DeviceInformationUpdate(DeviceInformation.IdOf(peripheral), DeviceInformation.NameKey, peripheral.Name));
                 if (Status == DeviceWatcherStatus.Started)
                 {
                     Status = DeviceWatcherStatus.EnumerationCompleted;
@@ -213,7 +215,7 @@ namespace Windows.Devices.Bluetooth
         /// <summary>Connects to the peripheral in range with that id; null when there is none.</summary>
         public static Task<BluetoothLEDevice> FromIdAsync(string deviceId)
         {
-            var peripheral = BlePeripheral.InRange.FirstOrDefault(p => "BluetoothLE#" + p.Address == deviceId);
+            var peripheral = BlePeripheral.InRange.FirstOrDefault(p => Windows.Devices.Enumeration.DeviceInformation.IdOf(p) == deviceId);
             return Task.FromResult(peripheral == null ? null : new BluetoothLEDevice(peripheral));
         }
 
