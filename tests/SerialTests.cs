@@ -10,8 +10,9 @@ using Xunit;
 public class SerialLinkTests
 {
     [Fact]
-    public async Task ConnectsWithTheDeviceInfoHandshakeAndReportsTheClosedPort()
+    public Task ConnectsWithTheDeviceInfoHandshakeAndReportsTheClosedPort() => Task.Run(async () =>
     {
+        // Run where there is no synchronization context, as in a console program.
         using var link = new PadLink();
         link.Pad.Serial = 7654321;
         await link.Pay.ConnectAsync();
@@ -25,7 +26,7 @@ public class SerialLinkTests
         link.Pay.Disconnect();
         await disconnected.Task.WaitAsync(PadLink.Wait);
         Assert.False(link.Pay.connected);
-    }
+    });
 
     [Fact]
     public async Task NoAnswerAtTheFarEndTimesOut()

@@ -378,8 +378,8 @@ namespace WelroNor
                     
 
                     // The waiter is created before the write, so a fast reply arriving on the
-                    // receive thread is not lost.
-                    mResponseWaiter = new TaskCompletionSource<CommandResponse>();
+                    // receive thread is not lost; the caller's code resumes off that thread.
+                    mResponseWaiter = new TaskCompletionSource<CommandResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
 
                     await com.WriteAsync(pack, 0, offset);
 
