@@ -15,7 +15,6 @@ namespace Stubs
         public static readonly Guid CheckPower = new Guid("22FFC547-1BEF-48E2-AA87-B87E23AC0BBD");
         public static readonly Guid PowerOn = new Guid("F953144B-E33A-4079-B202-E3D7C1F3DBB0");
         public static readonly Guid Control = new Guid("D353144B-E33A-4079-B202-E3D7C1F3DB45");
-        public static readonly Guid[] Characteristics = { FromPeripheral, ToPeripheral, CheckPower, PowerOn, Control };
 
         /// <summary>The peripherals in range.</summary>
         public static readonly List<BlePeripheral> InRange = new List<BlePeripheral>();
@@ -27,15 +26,18 @@ namespace Stubs
         public readonly string Name;
         /// <summary>"aa:bb:cc:dd:ee:ff"</summary>
         public readonly string Address;
-        public int Rssi;
+        /// <summary>Null while it has no signal to report.</summary>
+        public int? Rssi;
         public bool Paired = false;
         /// <summary>First seen without a name, which comes in a later advertisement.</summary>
         public bool NameLate = false;
         public Guid[] Services = { PinPadService };
+        /// <summary>One without "check power" is always on.</summary>
+        public Guid[] Characteristics = { FromPeripheral, ToPeripheral, CheckPower, PowerOn, Control };
         public string Pin = "0000000000000000";
         public readonly PinPadDevice Pad = new PinPadDevice();
         public bool Connected { get; private set; }
-        public bool Powered { get; private set; }
+        public bool Powered => powered || !Characteristics.Contains(CheckPower);
 
         /// <summary>A characteristic's new value, notified while a central is connected.</summary>
         public event Action<Guid, byte[]> Notified;
@@ -44,6 +46,7 @@ namespace Stubs
 
         private readonly Dictionary<Guid, byte[]> values = new Dictionary<Guid, byte[]>();
         private Task radio = Task.CompletedTask;
+        private bool powered = false;
 
         public BlePeripheral(string name, string address, int rssi)
         {
@@ -69,7 +72,7 @@ namespace Stubs
             Dropped?.Invoke();
         }
 
-        public void SetRssi(int rssi)
+        public void SetRssi(int? rssi)
         {
             Rssi = rssi;
             RssiChanged?.Invoke(this);
@@ -92,7 +95,7 @@ namespace Stubs
             if (characteristic == ToPeripheral && Powered)
                 OnRadio(() => Pad.Feed(value, 0, value.Length));
             else if (characteristic == PowerOn && text == Name && !Powered)
-                OnRadio(() => Task.Delay(200).ContinueWith(_ => OnRadio(() => { Powered = true; Notify(CheckPower, Read(CheckPower)); })));
+                OnRadio(() => Task.Delay(200).ContinueWith(_ => OnRadio(() => { powered = true; Notify(CheckPower, Read(CheckPower)); })));
             else if (characteristic == Control)
                 OnRadio(() => Notify(Control, Encoding.ASCII.GetBytes(text.StartsWith("PIN=") && text.Substring(4) == Pin ? "OK" : "ERROR")));
         }

@@ -256,6 +256,9 @@ namespace Stubs
                     Reply(null);
                     if (data[0] == 0x01)
                         socketOpened?.TrySetResult(data[1]);
+                    else if (data[0] == 0x03 && data[1] != 0)
+                        // The request did not reach the bank, so no answer comes.
+                        bankReply?.TrySetException(new TimeoutException());
                     break;
                 case 0x03:
                     Reply(BigEndian((uint)Mtu, 2));

@@ -117,7 +117,7 @@ namespace Plugin.BLE
 
         public Task<IReadOnlyList<ICharacteristic>> GetCharacteristicsAsync()
         {
-            return Task.FromResult<IReadOnlyList<ICharacteristic>>(BlePeripheral.Characteristics.Select(c => new Characteristic(peripheral, c)).ToList());
+            return Task.FromResult<IReadOnlyList<ICharacteristic>>(peripheral.Characteristics.Select(c => new Characteristic(peripheral, c)).ToList());
         }
     }
 

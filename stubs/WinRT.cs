@@ -285,7 +285,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync(BluetoothCacheMode cacheMode)
         {
-            return Task.FromResult(new GattCharacteristicsResult { Characteristics = BlePeripheral.Characteristics.Select(c => new GattCharacteristic(device, c)).ToList() });
+            return Task.FromResult(new GattCharacteristicsResult { Characteristics = device.Peripheral.Characteristics.Select(c => new GattCharacteristic(device, c)).ToList() });
         }
 
         public void Dispose()

@@ -59,6 +59,8 @@ public class WindowsBleTests
         weak.SetRssi(-20);
         var device = await updated.Task.WaitAsync(PadLink.Wait);
         WindowsBLE.OnDeviceRSSIUpdated -= handler;
+        // An update without a signal strength leaves the last one.
+        weak.SetRssi(null);
         WindowsBLE.StopScan();
         Assert.Equal(("P0000000011", -20, 0x0A0000000011UL), (device.Name, device.RSSI, device.Address));
         Assert.Equal(new[] { "P0000000011", "P00000000012" }, ours());
@@ -70,7 +72,10 @@ public class WindowsBleTests
         BlePeripheral.InRange.Clear();
         // Its service is the third that WindowsBLE lists for a PIN pad.
         var peripheral = InRange("P0000000021", "0a:00:00:00:00:21", -50);
-        await ScanAsync(1);
+        // One with neither power switch nor control connects as it is.
+        var plain = InRange("P0000000022", "0a:00:00:00:00:22", -60);
+        plain.Characteristics = new[] { BlePeripheral.FromPeripheral, BlePeripheral.ToPeripheral };
+        await ScanAsync(2);
         BLEDiscoveredDevice discovered = WindowsBLE.GetDevicesOfType(DeviceType.Pinpad).Single(d => d.Name == "P0000000021");
 
         foreach (string port in new[] { "BLN:P0000000021", discovered.COMAddress, "P0000000021" })
@@ -96,6 +101,11 @@ public class WindowsBleTests
             }
             pay.Disconnect();
         }
+
+        var plainPay = new SybedorPay(new DTWindowsBLEComm("P0000000022"));
+        await plainPay.ConnectAsync();
+        Assert.Equal(plain.Pad.SerialNumber, (await plainPay.GetPinPadInfoAsync()).SerialNumber);
+        plainPay.Disconnect();
     }
 }
 

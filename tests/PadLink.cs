@@ -82,6 +82,13 @@ public sealed class PadLink : IDisposable
         }
     }
 
+    /// <summary>Ends the pty pair, as a pulled cable.</summary>
+    public void PullCable()
+    {
+        socat.Kill();
+        socat.WaitForExit();
+    }
+
     public void Dispose()
     {
         Pay.Disconnect();

@@ -29,6 +29,16 @@ public class SerialLinkTests
     });
 
     [Fact]
+    public async Task APulledCableIsReportedAsADisconnect()
+    {
+        using var link = await PadLink.ConnectAsync();
+        var disconnected = new TaskCompletionSource();
+        link.Comm.OnDeviceDisconected += () => disconnected.TrySetResult();
+        link.PullCable();
+        await disconnected.Task.WaitAsync(PadLink.Wait);
+    }
+
+    [Fact]
     public async Task NoAnswerAtTheFarEndTimesOut()
     {
         using var link = new PadLink(runPad: false);
@@ -73,7 +83,7 @@ public class TerminalTests
     public async Task InfoStatusAndPing()
     {
         using var link = await PadLink.ConnectAsync(setup: pad => { pad.ModelName = "PP900"; pad.FirmwareVersion = 0x0102030A; pad.Menu = 4; });
-        link.Pay.PinPad_PingAsync();
+        await link.Pay.PinPad_PingAsync();
 
         PinPadInfo info = await link.Pay.GetPinPadInfoAsync();
         Assert.Equal("PP900", info.ModelName);
@@ -96,6 +106,9 @@ public class TerminalTests
         status = await link.Pay.GetPinPadStatus();
         Assert.True(status.EndOfDayRequired);
         Assert.False(status.TMSUpdateRequired);
+
+        link.Pay.Disconnect();
+        await Assert.ThrowsAsync<MissingMemberException>(link.Pay.PinPad_PingAsync);
     }
 
     [Fact]
@@ -103,7 +116,7 @@ public class TerminalTests
     {
         using var link = await PadLink.ConnectAsync();
         var date = new DateTime(2031, 2, 3, 4, 5, 6);
-        link.Pay.SetDateTimeAsync(date);
+        await link.Pay.SetDateTimeAsync(date);
         Assert.InRange(await link.Pay.GetDateTimeAsync() - date, TimeSpan.Zero, TimeSpan.FromSeconds(2));
 
         await link.Pay.rtcSetDateTime(date.AddYears(-1));
@@ -186,6 +199,29 @@ public class PaymentTests
         Assert.True(purchase.IsHanged());
         Assert.Equal(Reversal.Reversal_R, (await link.Pay.GetPinPadStatus()).Rvrsl);
         Assert.Empty(await link.Pay.StartReportAsync());
+    }
+
+    [Fact]
+    public async Task ARequestAfterTheBankClosedTheSocketIsReportedUnsent()
+    {
+        var bank = new TcpListener(IPAddress.Loopback, 0);
+        bank.Start();
+        var closedByBank = new TaskCompletionSource();
+        _ = bank.AcceptTcpClientAsync().ContinueWith(accepted => { accepted.Result.Close(); Thread.Sleep(500); closedByBank.SetResult(); });
+        using var link = await PadLink.ConnectAsync(setup: pad => { pad.BankAddress = "127.0.0.1"; pad.BankPort = ((IPEndPoint)bank.LocalEndpoint).Port; });
+        // The terminal sends its request to the bank only after the bank has closed the socket.
+        var output = link.Pad.Output;
+        link.Pad.Output = frame =>
+        {
+            if (frame[1] == 15 && frame[5] == 0x03)
+                closedByBank.Task.Wait();
+            output(frame);
+        };
+        Transaction purchase = await link.CompleteAsync(() => link.Pay.StartPurchaseAsync("5"));
+        bank.Stop();
+
+        Assert.Equal(TRANSACTION_RESULT.ERROR, purchase.GetResult());
+        Assert.True(purchase.IsHanged());
     }
 
     [Fact]

@@ -29,7 +29,7 @@ public class TransactionTests
         Assert.Equal("1.50", transaction.GetService());
         Assert.Equal("10.84", transaction.GetAmountWithoutTip());
         Assert.Equal("20.00", transaction.GetAmountCashback());
-        Assert.Equal("33.84", transaction.GetTotal());
+        Assert.Equal("32.34", transaction.GetTotal());
         Assert.Equal("EUR", transaction.GetCurrencyShortName());
         Assert.Equal("411111******1111", transaction.GetMaskedPAN());
         Assert.Equal("IVAN IVANOV", transaction.GetCardholderName());

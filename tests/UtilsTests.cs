@@ -26,6 +26,7 @@ public class UtilsTests
         byte[] data = { 0x0A, 0x1B, 0xFF };
         Assert.Equal("0A1BFF", Utils.HexToString(data));
         Assert.Equal("0x1B 0xFF", data.ToHexString(1, 2, " ", "0x"));
+        Assert.Equal("1BFF", data.ToHexString(1));
         Assert.Equal("0A1B" + Environment.NewLine + "FF", Utils.HexToString(data, splitBytes: 2));
         Assert.Equal("", Utils.HexToString(null));
         Assert.Equal(data, Utils.StringToHex("0a:1B ff"));

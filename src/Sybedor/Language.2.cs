@@ -14,7 +14,7 @@ namespace Sybedor
         public static readonly Dictionary<PPErrors, string[]> PinPError = new Dictionary<PPErrors, string[]>() {
             { PPErrors.DT_ENONE, new string[4]{ "Operation successful", "Успешна операция", "Operatiune reusita", "Klaidų nėra - viskas gerai" } },
             { PPErrors.DT_EGENERAL, new string[4]{ "General error / Unknown error", "Основна грешка", "Eroare generala / Eroare necunoscuta", "Bendra klaida" } },
-            { PPErrors.DT_PPAD_EINVALID_COMMAND, new string[4]{ "Invalid command or subcommand code", "Cod de comanda sau subcomanda nevalid", "Nėra galiojančios komandos ar subkomandos kodo", "" } },
+            { PPErrors.DT_PPAD_EINVALID_COMMAND, new string[4]{ "Invalid command or subcommand code", "Невалиден код на команда или подкоманда", "Cod de comanda sau subcomanda nevalid", "Nėra galiojančios komandos ar subkomandos kodo" } },
             { PPErrors.DT_PPAD_EINVALID_PARAMETER, new string[4]{ "Invalid paremeter", "Невалиден параметър", "Parametru invalid", "Klaidingi parametrai" } },
             { PPErrors.DT_PPAD_EINVALID_ADDRESS, new string[4]{ "Address is outside limits", "Адресът е извън границите", "Adresa este in afara limitelor", "Adresas reikšmė už ribų" } },
             { PPErrors.DT_PPAD_EINVALID_VALUE, new string[4]{ "Value is outside limits", "Стойността е извън границите", "Valoarea este in afara limitelor", "Reikšmė už ribų" } },
@@ -184,7 +184,7 @@ namespace Sybedor
             { UI.TransactionView, new string[4]{ "Transaction View", "Преглед Транзакция", "Vizualizare tranzactie", "Operacijų rodinys" }},
             { UI.SettingsLanguage, new string[4]{ "Language", "Език", "Limba", "Kalba" }},
             { UI.PinCode, new string[4]{ "PIN code", "ПИН код", "Cod PIN", "PIN kodas" }},
-            { UI.PrintHanged, new string[4]{ "Some transactions were delayed and executed after,\n do you want to print them now?", "Някои транзакции не са били забавени и извършени в последствие,\n желаете ли да ги отпечатате?", "Unele tranzactii au fost amânate si executate dupa,\n doriti sa le imprimati acum?", "Kai kurios operacijos buvo atidėtos ir įvykdytos po to,\n ar norite jas atspausdinti dabar?" }},
+            { UI.PrintHanged, new string[4]{ "Some transactions were delayed and executed after,\n do you want to print them now?", "Някои транзакции са били забавени и извършени в последствие,\n желаете ли да ги отпечатате?", "Unele tranzactii au fost amânate si executate dupa,\n doriti sa le imprimati acum?", "Kai kurios operacijos buvo atidėtos ir įvykdytos po to,\n ar norite jas atspausdinti dabar?" }},
             { UI.YesMessage, new string[4]{ "Yes", "Да", "Da", "Taip" }},
             { UI.NoMessage, new string[4]{ "No", "Не", "Nu", "Nr" }},
             { UI.WarningMessage, new string[4]{ "Warning", "Внимание", "Avertizare", "Įspėjimas" }},

@@ -487,9 +487,9 @@ namespace Sybedor
 
         public int GetTotalInt()
         {
-            // Total is amount plus DF63 plus cashback, all in cents: 1000 + 150 + 2000 = 3150,
-            // shown as "31.50".
-            return (GetAmountInt() + GetServiceInt() + GetAmountCashbackInt());
+            // Total is the amount, which already holds the DF63 tip, plus cashback, all in cents:
+            // 1150 + 2000 = 3150, shown as "31.50".
+            return (GetAmountInt() + GetAmountCashbackInt());
         }
 
         public string GetTotal()

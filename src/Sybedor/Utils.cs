@@ -60,16 +60,15 @@ namespace Sybedor
         }
 
 		/// <summary>
-		/// A null or empty input, or a length of zero, gives "". A negative length means the whole
-		/// array from index 0, and it ignores offset, so a nonzero offset with the default length
-		/// reads past the end.
+		/// A null or empty input, or a length of zero, gives "". A negative length means the rest of
+		/// the array from offset.
 		/// </summary>
 		public static string HexToString(byte[] data, int offset = 0, int length = -1, string byteDelimiter = null, string bytePrefix = null, int splitBytes = 0)
         {
             if (data == null)
                 return "";
             if (length < 0)
-                length = data.Length;
+                length = data.Length - offset;
             if (length == 0)
                 return "";
 

@@ -385,6 +385,10 @@ namespace WelroNor
 
                     var r = await CommWaitAsync(timeout);
 
+                    // A Disconnect during the wait leaves no response.
+                    if (r == null)
+                        throw new MissingMemberException("Device not connected");
+
                     // A nonzero status byte in the response becomes a PinpadException; busy is
                     // retried by the caller.
                     if (r.ErrorCode != 0)

@@ -127,6 +127,8 @@ namespace WelroNor
 			// at offset 1.
 			if (data[0] == 0x01)
 			{
+				// The terminal has finished, so the ten-minute guard is no longer needed.
+				StopTransactionTImer();
 				if (OnTransactionComplete != null)
 				{
 					// Receipt tags are read back from the terminal before the event fires. Event
@@ -239,11 +241,11 @@ namespace WelroNor
 					catch
 					{
 					}
-					// Both references are cleared before SocketDisconnect, so Close is never
-					// called on a socket that failed to connect.
+					// SocketDisconnect closes the socket, whether it failed to connect or the
+					// acceptance could not be sent, before both references are cleared.
+					SocketDisconnect();
 					sslsocket = null;
 					simplesocket = null;
-					SocketDisconnect();
 				}
 			}
 			else if (data[0] == 0x02)
@@ -263,18 +265,27 @@ namespace WelroNor
 			{
 				/** borica wants to send data */
 				Log("InternetEvent: data");
-				if (sslsocket != null)
+				byte result = 0x00;
+				try
 				{
-					// Outgoing bank data starts after two header bytes, at offset 2.
-					sslsocket.Write(data, 2, data.Length - 2);
+					if (sslsocket != null)
+					{
+						// Outgoing bank data starts after two header bytes, at offset 2.
+						sslsocket.Write(data, 2, data.Length - 2);
+					}
+					else
+					{
+						simplesocket.Write(data, 2, data.Length - 2);
+					}
 				}
-				else
+				catch
 				{
-					simplesocket.Write(data, 2, data.Length - 2);
+					/** the bank has closed the socket: let borica know that the data was not sent */
+					result = 0x01;
 				}
 				try
 				{
-					await BoricaInetCommandAsync(0x02, new byte[] { 0x03, 0x00 });
+					await BoricaInetCommandAsync(0x02, new byte[] { 0x03, result });
 				}
 				catch
 				{
@@ -286,6 +297,7 @@ namespace WelroNor
 		{
 			try
 			{
+				var t1 = Environment.TickCount + 30000;
 				int sent = 0;
 				while (sent < data.Length)
 				{
@@ -300,8 +312,8 @@ namespace WelroNor
 					{
 						// A busy device aborts the whole write. The outer catch swallows it, so
 						// the rest of the buffer is dropped. Any other pinpad error retries the
-						// same chunk after 10 ms, without a retry limit.
-						if (ex.errorCode == PPErrors.DT_PPAD_EDEVICE_BUSY)
+						// same chunk after 10 ms, for about 30 s in all.
+						if (ex.errorCode == PPErrors.DT_PPAD_EDEVICE_BUSY || Environment.TickCount > t1)
 						{
 							throw;
 						}
@@ -540,7 +552,7 @@ namespace WelroNor
 			TransactionTimer = null;
 		}
 
-		public async void PinPad_PingAsync()
+		public async Task PinPad_PingAsync()
 		{
 			await BoricaCommandAsync(0x00, null);
 		}
@@ -580,7 +592,7 @@ namespace WelroNor
 			return intValue !=0;
 		}
 
-		public async void SetDateTimeAsync(DateTime date)
+		public async Task SetDateTimeAsync(DateTime date)
 		{
 			byte[] datebytes = new byte[6];
 			// Only years 2000–2255 fit the single year byte.
@@ -621,7 +633,14 @@ namespace WelroNor
 
 		private async void TransactionTimer_Tick(object state)
 		{
-			await EndTransactionAsync();
+			// Nobody awaits the tick, so a failed end command is dropped here.
+			try
+			{
+				await EndTransactionAsync();
+			}
+			catch
+			{
+			}
 		}
 
 		private async Task<byte[]> StartTransactionAsync(BORICA_TRANSACTION_TYPE transactionType, int amount, int amountOther, String code, String autorizationID, int tip, String refCode = "")

@@ -50,7 +50,9 @@ namespace Sybedor.Communication
             IDevice device = e.Device;
             // Reference match against devices opened through ConnectAsync; unknown devices are
             // ignored.
-            DTBLEComm comm = DTBLEComm.ConnectedDevices.FirstOrDefault(dev => dev.deviceBLE == device);
+            DTBLEComm comm;
+            lock (DTBLEComm.ConnectedDevices)
+                comm = DTBLEComm.ConnectedDevices.FirstOrDefault(dev => dev.deviceBLE == device);
 
             // Not awaited, so the disconnected event may fire before removal from ConnectedDevices
             // finishes.
@@ -61,7 +63,9 @@ namespace Sybedor.Communication
         private static void AdapterBLE_DeviceConnectionLost(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceErrorEventArgs e)
         {
             IDevice device = e.Device;
-            DTBLEComm comm = DTBLEComm.ConnectedDevices.FirstOrDefault(dev => dev.deviceBLE == device);
+            DTBLEComm comm;
+            lock (DTBLEComm.ConnectedDevices)
+                comm = DTBLEComm.ConnectedDevices.FirstOrDefault(dev => dev.deviceBLE == device);
 
             comm?.CloseAsync();
             comm?.DeviceDisconnected();
@@ -208,7 +212,12 @@ namespace Sybedor.Communication
                     while (characteristicCheckPower.StringValue != "1" && characteristicCheckPower.StringValue != "4")
                     {
                         if (Environment.TickCount > endTime)
+                        {
+                            // The adapter connection is dropped, so the device is not left
+                            // connected.
+                            await CloseAsync();
                             throw new TimeoutException("Failed to connect to device!");
+                        }
                     }
                 }
             }
@@ -221,7 +230,8 @@ namespace Sybedor.Communication
                 await characteristicFrom.ReadAsync();
             }
 
-            ConnectedDevices.Add(this);
+            lock (ConnectedDevices)
+                ConnectedDevices.Add(this);
 
             // Blocks the calling thread for one second after connecting, before the caller may
             // write.
@@ -240,7 +250,8 @@ namespace Sybedor.Communication
         public override async Task CloseAsync()
         {
             await BLE.adapterBLE.DisconnectDeviceAsync(deviceBLE);
-            ConnectedDevices.RemoveAll(dev => dev == this);
+            lock (ConnectedDevices)
+                ConnectedDevices.RemoveAll(dev => dev == this);
         }
 
         protected override async Task WriteDataAsync(byte[] data, int offset, int len)

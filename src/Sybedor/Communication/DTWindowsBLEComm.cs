@@ -62,9 +62,9 @@ public class DTWindowsBLEComm : DTBaseComm
                 throw new TimeoutException();
             }
             BLEDiscoveredDevice found = null;
-            // The discovered-device dictionary is shared with the scanner, so it is read under its
-            // lock.
-            lock (WindowsBLE.mDiscoveredDevices)
+            // The discovered-device dictionary is shared with the scanner, so it is read under the
+            // scanner's lock.
+            lock (WindowsBLE.mDiscoverLock)
             {
                 found = WindowsBLE.mDiscoveredDevices.Values.FirstOrDefault(d => ((address != 0 && d.Address == address) || (name != null && d.Name == name)));
             }
@@ -151,8 +151,8 @@ public class DTWindowsBLEComm : DTBaseComm
 
             GattCharacteristicsResult result = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached);
             var characteristics = result.Characteristics;
-            chaCheckPower = characteristics.Single(c => c.Uuid == WindowsBLE.kCharacteristicCheckPowerUUID);
-            chaPowerOn = characteristics.Single(c => c.Uuid == WindowsBLE.kCharacteristicPowerOnUUID);
+            chaCheckPower = characteristics.SingleOrDefault(c => c.Uuid == WindowsBLE.kCharacteristicCheckPowerUUID);
+            chaPowerOn = characteristics.SingleOrDefault(c => c.Uuid == WindowsBLE.kCharacteristicPowerOnUUID);
             // This polls the power state every 100 ms for up to 30 seconds. Only "1" or "4" counts
             // as ready.
             if (chaCheckPower != null)
@@ -183,7 +183,7 @@ public class DTWindowsBLEComm : DTBaseComm
                 }
             }
 
-            chaControl = characteristics.Single(c => c.Uuid == WindowsBLE.kCharacteristicControlUUID);
+            chaControl = characteristics.SingleOrDefault(c => c.Uuid == WindowsBLE.kCharacteristicControlUUID);
             if (chaControl != null)
             {
                 // Notifications must be enabled before unlocking, because the command reply

@@ -19,7 +19,9 @@ namespace Sybedor.Communication
 		}
 
 		public DTWindowsSerialComm(string portName)
-            => com = new SerialPort(portName);
+            : this(new SerialPort(portName))
+        {
+        }
 
         public override async Task ConnectAsync()
         {
@@ -35,8 +37,10 @@ namespace Sybedor.Communication
                 com.Open();
 
                 // Reading starts only after Open succeeds, since the loop exits as soon as the
-                // port is not open.
+                // port is not open. The loop counts as running from here, so a CloseAsync right
+                // after waits for it.
                 Thread receiveThread = new Thread(ReceiveThread);
+                threadRunning = true;
                 receiveThread.Start();
 
                 IsConnected = true;
@@ -45,7 +49,6 @@ namespace Sybedor.Communication
 
 		private void ReceiveThread()
 		{
-            threadRunning = true;
             Thread.CurrentThread.Name = "ReceiveThread";
             Thread.CurrentThread.IsBackground = true;
 			Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
@@ -64,12 +67,21 @@ namespace Sybedor.Communication
 						NewDataReceived(data, bytes);
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
-					// A failure counts as a disconnect only once the port is closed.
-					if (this.com != null && !this.com.IsOpen)
+					// A read timeout keeps the loop going; any other failure, such as a removed
+					// adapter, or a closed port counts as a disconnect.
+					if (this.com != null && (!this.com.IsOpen || !(ex is TimeoutException)))
                     {
-						this.com.Close();
+						// CloseAsync may be closing the port at the same time, which fails this
+						// close; the port ends closed either way.
+						try
+						{
+							this.com.Close();
+						}
+						catch
+						{
+						}
 						DeviceDisconnected();
 						break;
 					}

@@ -112,10 +112,10 @@ namespace Sybedor.Communication
                     if (mDiscoveredDevices.ContainsKey(args.Id))
                     {
                         BLEDiscoveredDevice device = mDiscoveredDevices[args.Id];
-                        if (device != null)
+                        // The watcher reports signal strength as a boxed integer, or null when it
+                        // has none, which leaves RSSI as it was.
+                        if (device != null && args.Properties["System.Devices.Aep.SignalStrength"] != null)
                         {
-                            // The watcher reports signal strength as a boxed integer; the cast
-                            // assumes the property value is not null.
                             device.RSSI = (int)args.Properties["System.Devices.Aep.SignalStrength"];
                             OnDeviceRSSIUpdated?.Invoke(device);
 
@@ -248,9 +248,8 @@ namespace Sybedor.Communication
 
         public static BLEDiscoveredDevice[] GetDevicesOfType(DeviceType type)
         {
-            // This locks the dictionary itself, not mDiscoverLock, so it does not exclude writers
-            // that hold mDiscoverLock.
-            lock (mDiscoveredDevices)
+            // Under mDiscoverLock, as the watcher's writers are.
+            lock (mDiscoverLock)
             {
                 // DeviceType.All returns every discovered device regardless of type.
                 List<BLEDiscoveredDevice> arr = new List<BLEDiscoveredDevice>(mDiscoveredDevices.Values.Where(d => d.DeviceType == type || type == DeviceType.All));
