@@ -92,8 +92,7 @@ public sealed class PadLink : IDisposable
     public void Dispose()
     {
         Pay.Disconnect();
-        socat.Kill();
-        socat.WaitForExit();
+        PullCable();
         Directory.Delete(folder, true);
     }
 }
