@@ -128,7 +128,7 @@ namespace WelroNor
 			if (data[0] == 0x01)
 			{
 				// The terminal has finished, so the ten-minute guard is no longer needed.
-				StopTransactionTImer();
+				StopTransactionTimer();
 				if (OnTransactionComplete != null)
 				{
 					// Receipt tags are read back from the terminal before the event fires. Event
@@ -546,7 +546,7 @@ namespace WelroNor
 			await BoricaCommandAsync(0x25, new byte[] { (byte)index });
 		}
 
-		private void StopTransactionTImer()
+		private void StopTransactionTimer()
 		{
 			TransactionTimer?.Dispose();
 			TransactionTimer = null;
@@ -657,7 +657,7 @@ namespace WelroNor
 			// Socket-data acknowledgement 0x03 0x00 is sent in case the terminal is still waiting
 			// for one, and its failure is ignored. The final end command is not guarded, so its
 			// errors reach the caller.
-			StopTransactionTImer();
+			StopTransactionTimer();
 			try
 			{
 				await BoricaInetCommandAsync(0x02, new byte[] { 0x03, 0x00 });

@@ -144,7 +144,7 @@ namespace Sybedor.Communication
         internal IDevice deviceBLE;
 
         private static string kCharacteristicFromPeripheralUUID = "1f6b14c9-97fa-4f1e-aaa6-7e152fdd04f4";
-        private static string kCharacteristicToPeripehralUUID = "b378db85-4ec3-4daa-828e-1b99607bd6a0";
+        private static string kCharacteristicToPeripheralUUID = "b378db85-4ec3-4daa-828e-1b99607bd6a0";
         private static string kCharacteristicCheckPowerUUID = "22ffc547-1bef-48e2-aa87-b87e23ac0bbd";
         private static string kCharacteristicPowerOnUUID = "f953144b-e33a-4079-b202-e3d7c1f3dbb0";
 
@@ -178,7 +178,7 @@ namespace Sybedor.Communication
                     // UUID constants are lowercase, so ids are lowercased before comparing.
                     if (c.Id.ToString().ToLower() == kCharacteristicFromPeripheralUUID)
                         characteristicFrom = c;
-                    if (c.Id.ToString().ToLower() == kCharacteristicToPeripehralUUID)
+                    if (c.Id.ToString().ToLower() == kCharacteristicToPeripheralUUID)
                         characteristicTo = c;
                     if (c.Id.ToString().ToLower() == kCharacteristicCheckPowerUUID)
                         characteristicCheckPower = c;

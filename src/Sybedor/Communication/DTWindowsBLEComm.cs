@@ -208,7 +208,7 @@ public class DTWindowsBLEComm : DTBaseComm
             // The receive handler is attached only after notifications are confirmed enabled.
             chaFromPeripheral.ValueChanged += ChaFromPeripheral_ValueChanged;
 
-            chaToPeripheral = characteristics.Single(c => c.Uuid == WindowsBLE.kCharacteristicToPeripehralUUID);
+            chaToPeripheral = characteristics.Single(c => c.Uuid == WindowsBLE.kCharacteristicToPeripheralUUID);
                             
             // This is subscribed last so that a disconnect during setup is not reported through
             // this handler.

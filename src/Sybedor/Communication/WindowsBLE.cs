@@ -42,7 +42,7 @@ namespace Sybedor.Communication
         internal static readonly Guid[] SERVICES_FISCAL = new Guid[] { BTLE_FISCALPRINTER_SERVICE, BTLE_FISCALPRINTER_NEW_SERVICE };
 
         internal static readonly Guid kCharacteristicFromPeripheralUUID = new Guid("1F6B14C9-97FA-4F1E-AAA6-7E152FDD04F4");
-        internal static readonly Guid kCharacteristicToPeripehralUUID = new Guid("B378DB85-4EC3-4DAA-828E-1B99607BD6A0");
+        internal static readonly Guid kCharacteristicToPeripheralUUID = new Guid("B378DB85-4EC3-4DAA-828E-1B99607BD6A0");
 
         internal static readonly Guid kCharacteristicCheckPowerUUID = new Guid("22FFC547-1BEF-48E2-AA87-B87E23AC0BBD");
         internal static readonly Guid kCharacteristicPowerOnUUID = new Guid("F953144B-E33A-4079-B202-E3D7C1F3DBB0");
@@ -270,7 +270,7 @@ namespace Sybedor.Communication
 
             Guid selectedServiceGuid = Guid.Empty;
 
-            bool fuera = false;
+            bool matched = false;
             BluetoothLEDevice blue = await BluetoothLEDevice.FromIdAsync(eventArgs.Id);
             if (blue == null)
             {
@@ -306,31 +306,31 @@ namespace Sybedor.Communication
                 {
                     type = DeviceType.Pinpad;
                     selectedServiceGuid = service;
-                    fuera = true;
+                    matched = true;
                 }
                 else
                 if(SERVICES_ESCPOS.Any((s) => s == service))
                 {
                     type = DeviceType.PrinterESCPos;
                     selectedServiceGuid = service;
-                    fuera = true;
+                    matched = true;
                 }
                 else
                 if (SERVICES_FISCAL.Any((s) => s == service))
                 {
                     type = DeviceType.PrinterFiscal;
                     selectedServiceGuid = service;
-                    fuera = true;
+                    matched = true;
                 }
                 else
                 if (SERVICES_LINEA.Any((s) => s == service))
                 {
                     type = DeviceType.Linea;
                     selectedServiceGuid = service;
-                    fuera = true;
+                    matched = true;
                 }
 
-                if (fuera)
+                if (matched)
                     break;
             }
 
