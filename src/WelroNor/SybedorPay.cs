@@ -969,7 +969,7 @@ namespace WelroNor
 
 			// This uses the default timeout from sendCommandAsync rather than the ten-second value
 			// used by BoricaCommandAsync.
-			await sendCommandAsync(0x3D, 0x08, datebytes, datebytes.Length);
+			await sendCommandAsync(BORICA_COMMAND, 0x08, datebytes, datebytes.Length);
 		}
 
 		private byte[] buildTransaction(int amount, int amountOther, String code, String autorizationID, int tip, String refCode = "")

@@ -178,9 +178,9 @@ namespace Sybedor.Communication
             // under it.
             lock (mDiscoverLock)
             {
-                // DeviceType.All is the zero value, so a device that fails the name check is
-                // remembered as rejected and never re-examined by Added or Updated.
-                if (type == 0)
+                // A device that fails the name check is remembered as rejected and never
+                // re-examined by Added or Updated.
+                if (type == DeviceType.All)
                 {
                     mRejectedDevices.Add(args.Id);
                     return;
@@ -336,7 +336,7 @@ namespace Sybedor.Communication
 
             // A device with no recognised service stays DeviceType.All and is neither stored nor
             // reported.
-            if (type != 0)
+            if (type != DeviceType.All)
             {
                 lock (mDiscoverLock)
                 {
