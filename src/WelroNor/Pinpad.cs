@@ -139,7 +139,7 @@ namespace WelroNor
                     com.CloseAsync();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             if (mResponseWaiter != null)
@@ -211,7 +211,7 @@ namespace WelroNor
                 await clearReceiveAsync();
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Disconnect();
             }
@@ -367,14 +367,14 @@ namespace WelroNor
 
                     // The checksum is the XOR of every byte before it. Command 0x01 with no data
                     // gives 0x3E ^ 0x01 = 0x3F.
-                    byte o = 0;
+                    byte checksum = 0;
 
                     for (int i = 0; i < offset; i++)
                     {
-                        o = (byte)(o ^ pack[i]);
+                        checksum = (byte)(checksum ^ pack[i]);
                     }
 
-                    pack[offset++] = (byte)o;
+                    pack[offset++] = checksum;
                     
 
                     // The waiter is created before the write, so a fast reply arriving on the
@@ -396,10 +396,6 @@ namespace WelroNor
                         throw new PinpadException(r.ErrorCode);
                     }
                     return r.Data;
-                }
-                catch (Exception ex)
-                {
-                    throw;
                 }
                 finally
                 {

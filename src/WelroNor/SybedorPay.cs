@@ -494,7 +494,7 @@ namespace WelroNor
 		{
 			if (HeaderTags != null && HeaderTags.Count > 0)
 			{
-				List<TLV> tempTLV = tags.ToList().Where(t => !Utils.Contains(headerTagIDs, t.tag)).ToList();
+				List<TLV> tempTLV = tags.Where(t => !Utils.Contains(headerTagIDs, t.tag)).ToList();
 				tempTLV.AddRange(HeaderTags);
 				return tempTLV;
 			}
@@ -562,8 +562,7 @@ namespace WelroNor
 			byte[] data = await BoricaCommandAsync(0x07, null);
 			// The year is sent as an offset from 2000, so 24 means 2024. An invalid date from the
 			// terminal throws here.
-			DateTime time = new DateTime(2000 + data[0], data[1], data[2], data[3], data[4], data[5]);
-			return time;
+			return new DateTime(2000 + data[0], data[1], data[2], data[3], data[4], data[5]);
 		}
 
 		public async Task SetCurrentDateTimeAsync()

@@ -41,8 +41,7 @@ namespace Sybedor.Communication
             Guid[] serviceUuid = ServicesLists();
             // Only devices already connected or paired with the system that expose one of the
             // terminal services are returned, marked Paired.
-            var lst = adapterBLE.GetSystemConnectedOrPairedDevices(serviceUuid).Select(dev => new DTBLEComm(dev) { Paired = true }).ToArray();
-            return lst;
+            return adapterBLE.GetSystemConnectedOrPairedDevices(serviceUuid).Select(dev => new DTBLEComm(dev) { Paired = true }).ToArray();
         }
 
         private static void AdapterBLE_DeviceDisconnected(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)

@@ -104,7 +104,6 @@ public class DTWindowsBLEComm : DTBaseComm
     {
         try
         {
-            var deviceName = args.DeviceInformation.Id;
             // Every pairing request is accepted without inspection, and any exception is
             // swallowed.
             args.Accept(); 
@@ -123,17 +122,15 @@ public class DTWindowsBLEComm : DTBaseComm
             {
                 throw new Exception("Device null");
             }
-            GattDeviceServicesResult gatt = null;
             // Uncached discovery reads the services from the device rather than from the Windows
             // cache.
-            gatt = await device.GetGattServicesAsync(BluetoothCacheMode.Uncached);
+            GattDeviceServicesResult gatt = await device.GetGattServicesAsync(BluetoothCacheMode.Uncached);
             if (gatt == null)
             {
                 throw new Exception("Gatt null");
             }
             if (gatt.Status != GattCommunicationStatus.Success)
             {
-                gatt = null;
                 device.Dispose();
                 device = null;
                 throw new Exception("Gatt status");
@@ -294,8 +291,7 @@ public class DTWindowsBLEComm : DTBaseComm
         var reader = DataReader.FromBuffer(buf);
         var data = new byte[buf.Length];
         reader.ReadBytes(data);
-        var s = Encoding.ASCII.GetString(data);
-        return s;
+        return Encoding.ASCII.GetString(data);
     }
 
     void ChaFromPeripheral_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)

@@ -150,12 +150,6 @@ namespace Sybedor.Communication
                         return;
                 }
 
-                StringBuilder sb = new StringBuilder();
-                foreach (var k in args.Properties)
-                {
-                    sb.AppendLine($"- {k.Key}: {k.Value}");
-                }
-
                 DeviceDiscovered(args);
             }
         }

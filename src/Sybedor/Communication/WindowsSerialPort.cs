@@ -45,9 +45,7 @@ namespace Sybedor.Communication
                 }
             }
 
-            DTBaseComm[] sPorts = SortPortNames(ports).ToArray().Select(comName => { return new DTWindowsSerialComm(comName) { Title = comName}; }).ToArray();
-
-            return sPorts;
+            return SortPortNames(ports).Select(comName => { return new DTWindowsSerialComm(comName) { Title = comName}; }).ToArray();
         }
 
         private static List<string> SortPortNames(List<string> ports)
